@@ -1,0 +1,17 @@
+namespace DevExpress.UserSkins
+{
+	public class HighContrast
+	{
+		public HighContrast()
+		{
+		}
+		public string[] SkinInfo1
+		{
+			get
+			{
+				// Returns a new array on every read; callers' changes never persist.
+				return new string[] { "High Contrast", "high contrast."};
+			}
+		}
+	}
+}
