@@ -82,6 +82,11 @@ namespace HelperLib
 			return this.Execute(request);
 		}
 
+		void ITrayIconActions.TrayIconDisplayMessage(string message)
+		{
+			TrayIconDisplayMessage(message);
+		}
+
 		public static bool TrayIconDisplayMessageQuick(string message)
 		{
 			// Uses the caller's own session, so the notice appears on the desktop of the session

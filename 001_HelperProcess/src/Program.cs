@@ -1,0 +1,49 @@
+using System;
+using System.Diagnostics;
+using System.Windows.Forms;
+using HelperLib;
+
+namespace HelperProcess
+{
+    public static class Program
+    {
+        [STAThread]
+        public static void Main()
+        {
+            Config config = new Config();
+            config.Init(false, true);
+
+            TrayIconForm form;
+            Dispatcher dispatcher = CreateAgent(config, out form);
+            TrayIconForm trayForm = form;
+
+            // Ctrl+C closes the form; the subsystems are let go once its message loop ends.
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                e.Cancel = true;
+                trayForm.BeginInvoke(new Action(() => trayForm.uiOnClosing(new FormClosingEventArgs(CloseReason.UserClosing, false))));
+            };
+
+            Application.Run(form);
+            dispatcher.Deinitialize();
+        }
+
+        /// <summary>
+        /// Builds the agent's subsystems on the calling thread, which runs the form's messages,
+        /// and initializes them.
+        /// </summary>
+        public static Dispatcher CreateAgent(Config config, out TrayIconForm form)
+        {
+            TrayIconForm trayForm = new TrayIconForm();
+            trayForm.Shown += (sender, e) => trayForm.uiOnShown();
+
+            Dispatcher dispatcher = new Dispatcher(config);
+            dispatcher.Register(trayForm);
+            dispatcher.Register(new AgentChannel(Process.GetCurrentProcess().SessionId));
+            dispatcher.Initialize();
+
+            form = trayForm;
+            return dispatcher;
+        }
+    }
+}
