@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Windows.Forms;
 using HelperLib;
+using ReportingSubsystem;
+using TelemetrySubsystem;
 
 namespace HelperProcess
 {
@@ -38,7 +40,11 @@ namespace HelperProcess
             trayForm.Shown += (sender, e) => trayForm.uiOnShown();
 
             Dispatcher dispatcher = new Dispatcher(config);
+            dispatcher.Register(new ReportingSubsystemClass());
+            dispatcher.Register(new TelemetrySubsystemClass());
             dispatcher.Register(trayForm);
+            dispatcher.Register(new PKIPinningSubsystemClass());
+            dispatcher.Register(new PKIPinningSubsystem.PKIPinningSubsystemClass());
             dispatcher.Register(new AgentChannel(Process.GetCurrentProcess().SessionId));
             dispatcher.Initialize();
 

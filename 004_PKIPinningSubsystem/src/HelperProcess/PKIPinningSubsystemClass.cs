@@ -10,6 +10,9 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using PKISubsystem;
 using System.IO;
+using RuleResultCode = PKIPinningSubsystem.RuleResultCode;
+using TelemetryRuleResult = PKIPinningSubsystem.TelemetryRuleResult;
+using X509Certificate3 = PKIPinningSubsystem.X509Certificate3;
 
 namespace HelperProcess
 {
@@ -25,7 +28,7 @@ namespace HelperProcess
         private IDispatcherActions Dispatcher;
         private ReportingSettings RepSet = ReportingSettings.EventLog;
         private Config Cfg;
-        private ReportOptions ReportOptions = new ReportOptions("EMET_40_PKI");
+        private WerReportOptions ReportOptions = new WerReportOptions("EMET_40_PKI");
         private PKIConfigManager ConfigurationManager;
         private PinParams Params;
         private string TrayIconMsg;
@@ -291,7 +294,7 @@ namespace HelperProcess
                 string EMETBuild = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 string usCulture = System.Threading.Thread.CurrentThread.CurrentCulture.Name;
 
-                using (var rw = new Report(ReportOptions, "", System.IO.Path.GetFileName(AppName), AppName, dummywerds))
+                using (var rw = new WerReport(ReportOptions, "", System.IO.Path.GetFileName(AppName), AppName, dummywerds))
                 {
                     rw.SetParam(0, "ApplicationName", System.IO.Path.GetFileName(AppName));
                     rw.SetParam(1, "ApplicationVersion", AppVersion);
@@ -411,7 +414,7 @@ namespace HelperProcess
 
             // An expired matching rule, a site that is not pinned, and public-key exceptions all
             // count as a pass.
-            if (ruleResult == RuleResultCode.GENERIC_OK || ruleResult == RuleResultCode.OK_EXCEPTION_PUBLICKEY ||
+            if (ruleResult == RuleResultCode.OK_PINNED || ruleResult == RuleResultCode.OK_EXCEPTION_PUBLICKEY ||
                 ruleResult == RuleResultCode.OK_EXCEPTION_OTHERS || ruleResult == RuleResultCode.OK_NOT_FOUND ||
                 ruleResult == RuleResultCode.E_EXPIRED_PINNED_RULE_FOUND)
             {

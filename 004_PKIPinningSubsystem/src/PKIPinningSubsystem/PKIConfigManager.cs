@@ -5,6 +5,7 @@ using Microsoft.Win32;
 using System.Threading;
 using HelperLib;
 using System.Globalization;
+using PKISubsystem;
 
 namespace PKIPinningSubsystem
 {

@@ -9,6 +9,7 @@ namespace PKIPinningSubsystem
     using System.Threading.Tasks;
     using System.Xml;
     using HelperLib;
+    using PKISubsystem;
 
     /// <summary>
     /// Answers pinning requests from the dispatcher. It replies with a decision at once, then does
@@ -181,7 +182,7 @@ namespace PKIPinningSubsystem
                 RuleResultCode execResult = RuleExecutive.ExecuteRules(CheckItemKey.CAPIServerName, CertEndEntity, CertRootCA, pinParams.PinnedSites, pinParams.CertCollection, out DomainRule, out PinnedSite);
                 // An expired pinned rule counts as a pass. OK_EXCEPTION_OTHERS passes too but is
                 // marked Exception so it gets logged. Every other result code is No.
-                if ((RuleResultCode.OK_COMMON == execResult) ||
+                if ((RuleResultCode.OK_PINNED == execResult) ||
                     (RuleResultCode.OK_EXCEPTION_PUBLICKEY == execResult) ||
                     (RuleResultCode.OK_EXCEPTION_OTHERS == execResult) ||
                     (RuleResultCode.OK_NOT_FOUND == execResult) ||
@@ -221,8 +222,8 @@ namespace PKIPinningSubsystem
 
                 CertCheckKey certCheckKey = new CertCheckKey(certEndEntityBlob, certRootCABlob, capiServerName);
                 CertCheckItem certCheckItem = CachedCertItems.GetOrAdd(certCheckKey, (key) => {
-                    return new CertCheckItem(key);
-                });
+                    return new Lazy<CertCheckItem>(() => new CertCheckItem(key));
+                }).Value;
 
                 // Only the first caller swaps MinValue for the current time. That caller owns the
                 // follow-up work in Execute; any later caller sees a real timestamp.
@@ -232,7 +233,7 @@ namespace PKIPinningSubsystem
                     cachedItem = true;
 
                     // if this cached item is old, purge it from the cache
-                    CertCheckItem itemToRemove;
+                    Lazy<CertCheckItem> itemToRemove;
                     // A stale entry is dropped from the cache but still answers this request. The
                     // next request for the same key builds a fresh decision.
                     if (DateTime.Now - certCheckItem.CheckTimestamp > Consts.CACHED_CERT_CHECK_THRESHOLD)
@@ -249,7 +250,7 @@ namespace PKIPinningSubsystem
                                                           select item.Value).Min();
                         if (null != certItemToRemove)
                         {
-                            CertCheckItem itemToRemove;
+                            Lazy<CertCheckItem> itemToRemove;
                             CachedCertItems.TryRemove(certItemToRemove.CheckItemKey, out itemToRemove);
                         }
                     }
@@ -606,6 +607,7 @@ namespace PKIPinningSubsystem
 
                         var xeResolveIp = xmlDoc.CreateElement("Ip");
                         xeResolveIp.InnerText = certCheckItem.ResolvedIP;
+                        xeTelemetry.AppendChild(xeResolveIp);
 
                         // The root thumbprint goes with the telemetry data, or the unknown text
                         // when no root certificate was parsed.

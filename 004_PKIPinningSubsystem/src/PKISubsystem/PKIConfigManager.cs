@@ -9,6 +9,7 @@ using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Xml.Serialization;
+using PKIPinningSubsystem;
 
 namespace PKISubsystem {
     public class PKIConfigManager {

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using HelperLib;
 using System.Globalization;
+using PKIPinningSubsystem;
 
 
 namespace PKISubsystem
@@ -281,6 +282,11 @@ namespace PKISubsystem
         public bool PublicKeyMatch;
 
         /// <summary>
+        /// True when a certificate that does not match the rule is to be refused, not only reported.
+        /// </summary>
+        public bool BlockingRule;
+
+        /// <summary>
         /// Rule unique identifier, used for record indexing.
         /// </summary>
         public int id;
@@ -333,6 +339,17 @@ namespace PKISubsystem
         }
 
         /// <summary>
+        /// Constructor for a Pinning Rule database element that may block what it does not match.
+        /// </summary>
+        /// <param name="BlockingRule">Flag set to true to refuse certificates that do not match the rule.</param>
+        public PinRule(String Name, TrustedCertificateList ReferencedCertificates, DateTime Expiration, Int32 MinKeyLength,
+            DisallowedDigests DisallowedDigests, RegionInfo AllowedCountry, Boolean PublicKeyMatch, Boolean BlockingRule)
+            : this(Name, ReferencedCertificates, Expiration, MinKeyLength, DisallowedDigests, AllowedCountry, PublicKeyMatch)
+        {
+            this.BlockingRule = BlockingRule;
+        }
+
+        /// <summary>
         /// Returns a string with the rule unique identifier.
         /// </summary>
         /// <returns>A string representing the rule unique identifier.</returns>
@@ -376,7 +393,7 @@ namespace PKISubsystem
             Int32 hashValue = this.Name.GetHashCode() + this.ReferencedCertificates.GetHashCode() + this.Expiration.GetHashCode() + MinKeyLength.GetHashCode();
             // NoDigest and AllowedCountry are added only when present, so a rule without them
             // hashes from the remaining fields only.
-            if (this.DisallowedDigests != DisallowedDigests.NoDigest)
+            if (this.DisallowedDigests != DisallowedDigests.None)
             {
                 hashValue += DisallowedDigests.GetHashCode();
             }

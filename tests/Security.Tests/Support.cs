@@ -1,0 +1,167 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using HelperLib;
+using HelperProcess;
+using Microsoft.Win32;
+using Xunit;
+
+// The tests share the machine's registry, event log and the agent's channel.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// The machine state the agent reads: its configuration, event log and WER queue.
+    /// </summary>
+    internal static class Machine
+    {
+        public const int AllReporting = 7;
+
+        public static RegistryKey OpenLocalMachine()
+        {
+            return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        }
+
+        /// <summary>
+        /// Replaces the agent's settings with the given ones.
+        /// </summary>
+        public static void Configure(int reportingSettings = AllReporting, int exploitAction = 0, string trayMessage = null, bool startHidden = false)
+        {
+            using (RegistryKey root = OpenLocalMachine())
+            {
+                root.DeleteSubKeyTree(@"Software\Microsoft\EMET\SysSettings", false);
+                root.DeleteSubKeyTree(@"Software\Policies\Microsoft\EMET", false);
+                using (RegistryKey settings = root.CreateSubKey(@"Software\Microsoft\EMET\SysSettings"))
+                {
+                    settings.SetValue("ReportingSettings", reportingSettings, RegistryValueKind.DWord);
+                    settings.SetValue("ExploitAction", exploitAction, RegistryValueKind.DWord);
+                    if (trayMessage != null)
+                    {
+                        settings.SetValue("AgentCustomMessage", trayMessage, RegistryValueKind.String);
+                    }
+                }
+
+                if (startHidden)
+                {
+                    using (RegistryKey policy = root.CreateSubKey(@"Software\Policies\Microsoft\EMET\SysSettings"))
+                    {
+                        policy.SetValue("AgentStartHidden", 1, RegistryValueKind.DWord);
+                    }
+                }
+            }
+        }
+
+        public static EventLogEntry[] Events()
+        {
+            using (EventLog log = new EventLog("Application"))
+            {
+                return log.Entries.Cast<EventLogEntry>().Where(e => e.Source == "EMET").ToArray();
+            }
+        }
+
+        public static EventLogEntry[] EventsAfter(int count)
+        {
+            return Events().Skip(count).ToArray();
+        }
+
+        /// <summary>
+        /// The Report.txt of each report queued after the given count.
+        /// </summary>
+        public static string[] WerReportsAfter(int count)
+        {
+            return WerReports().Skip(count).Select(folder => File.ReadAllText(Path.Combine(folder, "Report.txt"))).ToArray();
+        }
+
+        public static string[] WerReports()
+        {
+            string queue = Environment.GetEnvironmentVariable("WER_QUEUE_DIR") ?? "/tmp/wer-queue";
+            return Directory.Exists(queue) ? Directory.GetDirectories(queue).OrderBy(Directory.GetCreationTimeUtc).ThenBy(f => f).ToArray() : new string[0];
+        }
+
+        public static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > milliseconds)
+                {
+                    return false;
+                }
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// Runs the agent as Main does, through Program.CreateAgent, on a thread of its own.
+    /// </summary>
+    internal sealed class AgentHost : IDisposable
+    {
+        public TrayIconForm Form;
+        public Dispatcher Dispatcher;
+        private readonly Thread UIThread;
+
+        public AgentHost()
+        {
+            ManualResetEvent shown = new ManualResetEvent(false);
+            UIThread = new Thread(() =>
+            {
+                Config config = new Config();
+                config.Init(false, true);
+                TrayIconForm form;
+                Dispatcher = Program.CreateAgent(config, out form);
+                form.Shown += (sender, e) => shown.Set();
+                Form = form;
+                Application.Run(form);
+                Dispatcher.Deinitialize();
+            });
+            UIThread.SetApartmentState(ApartmentState.STA);
+            UIThread.Start();
+            Assert.True(shown.WaitOne(30000), "the agent did not start");
+        }
+
+        public T OnUI<T>(Func<T> action)
+        {
+            return (T)Form.Invoke(action);
+        }
+
+        /// <summary>
+        /// The texts of the alert windows open now.
+        /// </summary>
+        public string[] AlertTexts()
+        {
+            return OnUI(() => Application.OpenForms.Cast<Form>()
+                .Where(f => f != Form)
+                .SelectMany(f => f.Controls.OfType<Label>())
+                .Select(l => l.Text).ToArray());
+        }
+
+        public bool WaitForAlert(string text)
+        {
+            return Machine.WaitFor(() => AlertTexts().Any(t => t.Contains(text)));
+        }
+
+        public object Field(string name)
+        {
+            return typeof(TrayIconForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Form);
+        }
+
+        public void Dispose()
+        {
+            Form.BeginInvoke(new Action(() =>
+            {
+                foreach (Form alert in Application.OpenForms.Cast<Form>().Where(f => f != Form).ToArray())
+                {
+                    alert.Close();
+                }
+                Form.uiOnClosing(new FormClosingEventArgs(CloseReason.UserClosing, false));
+            }));
+            UIThread.Join(30000);
+        }
+    }
+}
