@@ -27,30 +27,33 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Replaces the agent's settings with the given ones.
+        /// Replaces the agent's settings with the given ones; null leaves a value out.
         /// </summary>
-        public static void Configure(int reportingSettings = AllReporting, int exploitAction = 0, string trayMessage = null, bool startHidden = false)
+        public static void Configure(int? reportingSettings = AllReporting, int? exploitAction = 0, string trayMessage = null, bool startHidden = false, int? extensionRegistered = null)
         {
             using (RegistryKey root = OpenLocalMachine())
             {
-                root.DeleteSubKeyTree(@"Software\Microsoft\EMET\SysSettings", false);
-                root.DeleteSubKeyTree(@"Software\Policies\Microsoft\EMET", false);
-                using (RegistryKey settings = root.CreateSubKey(@"Software\Microsoft\EMET\SysSettings"))
-                {
-                    settings.SetValue("ReportingSettings", reportingSettings, RegistryValueKind.DWord);
-                    settings.SetValue("ExploitAction", exploitAction, RegistryValueKind.DWord);
-                    if (trayMessage != null)
-                    {
-                        settings.SetValue("AgentCustomMessage", trayMessage, RegistryValueKind.String);
-                    }
-                }
+                // Values are replaced rather than keys deleted: Mono's registry keeps open keys
+                // of a deleted tree.
+                SetValue(root, @"Software\Microsoft\EMET\SysSettings", "ReportingSettings", reportingSettings);
+                SetValue(root, @"Software\Microsoft\EMET\SysSettings", "ExploitAction", exploitAction);
+                SetValue(root, @"Software\Microsoft\EMET\SysSettings", "AgentCustomMessage", trayMessage);
+                SetValue(root, @"Software\Microsoft\EMET", "EMET_CE", extensionRegistered);
+                SetValue(root, @"Software\Policies\Microsoft\EMET\SysSettings", "AgentStartHidden", startHidden ? (int?)1 : null);
+            }
+        }
 
-                if (startHidden)
+        private static void SetValue(RegistryKey root, string keyName, string valueName, object value)
+        {
+            using (RegistryKey key = root.CreateSubKey(keyName))
+            {
+                if (value == null)
                 {
-                    using (RegistryKey policy = root.CreateSubKey(@"Software\Policies\Microsoft\EMET\SysSettings"))
-                    {
-                        policy.SetValue("AgentStartHidden", 1, RegistryValueKind.DWord);
-                    }
+                    key.DeleteValue(valueName, false);
+                }
+                else
+                {
+                    key.SetValue(valueName, value);
                 }
             }
         }
