@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
+using System.ComponentModel;
 
 namespace HelperLib
 {
@@ -15,7 +15,6 @@ namespace HelperLib
 		private readonly List<object> Subsystems = new List<object>();
 		private readonly Config MachineConfig;
 		private IUIActionsNotification UI;
-		private SynchronizationContext UIContext;
 
 		public Dispatcher(Config machineConfig)
 		{
@@ -24,7 +23,7 @@ namespace HelperLib
 
 		/// <summary>
 		/// Subsystems are kept in registration order. The UI subsystem is told of the dispatcher
-		/// here, on the thread that will run its messages.
+		/// here.
 		/// </summary>
 		public void Register(object subsystem)
 		{
@@ -33,7 +32,6 @@ namespace HelperLib
 			if (subsystem is IUIActionsNotification && UI == null)
 			{
 				UI = (IUIActionsNotification)subsystem;
-				UIContext = SynchronizationContext.Current;
 				UI.uiOnInit(this);
 			}
 		}
@@ -141,22 +139,17 @@ namespace HelperLib
 		}
 
 		/// <summary>
-		/// Posts the wake-up message to the UI subsystem's thread.
+		/// Posts the wake-up message to the thread of the UI subsystem's window.
 		/// </summary>
 		public void uiWakeUp()
 		{
-			if (UI == null)
+			if (UI is ISynchronizeInvoke)
 			{
-				return;
+				((ISynchronizeInvoke)UI).BeginInvoke(new Action<int>(UI.uiOnAppMsg), new object[] { WM_APP_WAKEUP });
 			}
-
-			if (UIContext == null)
+			else if (UI != null)
 			{
 				UI.uiOnAppMsg(WM_APP_WAKEUP);
-			}
-			else
-			{
-				UIContext.Post(state => UI.uiOnAppMsg(WM_APP_WAKEUP), null);
 			}
 		}
 	}

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml;
 using HelperLib;
 using HelperProcess;
 using Microsoft.Win32;
@@ -60,6 +61,11 @@ namespace Security.Tests
 
         public static EventLogEntry[] Events()
         {
+            if (!EventLog.Exists("Application"))
+            {
+                return new EventLogEntry[0];
+            }
+
             using (EventLog log = new EventLog("Application"))
             {
                 return log.Entries.Cast<EventLogEntry>().Where(e => e.Source == "EMET").ToArray();
@@ -83,6 +89,28 @@ namespace Security.Tests
         {
             string queue = Environment.GetEnvironmentVariable("WER_QUEUE_DIR") ?? "/tmp/wer-queue";
             return Directory.Exists(queue) ? Directory.GetDirectories(queue).OrderBy(Directory.GetCreationTimeUtc).ThenBy(f => f).ToArray() : new string[0];
+        }
+
+        /// <summary>
+        /// Sends a request to this session's agent on its channel, as another process would.
+        /// </summary>
+        public static SubsystemMessage Send(RequestCodes code, int subCode, string body, out bool result)
+        {
+            XmlDocument document = new XmlDocument();
+            document.LoadXml("<Body>" + body + "</Body>");
+            SubsystemMessage request = new SubsystemMessage
+            {
+                Code = code,
+                SubCode = subCode,
+                ReplyType = RequestReplyType.WaitReply,
+                RequestBody = document.DocumentElement.ChildNodes
+            };
+
+            using (AgentChannel channel = new AgentChannel(Process.GetCurrentProcess().SessionId))
+            {
+                result = channel.Execute(request);
+            }
+            return request;
         }
 
         public static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
