@@ -22,6 +22,8 @@ dotnet build Security.sln -nologo -v q -clp:NoSummary \
 # The tests run through a copy of the mono binary named EMET_Agent, as the agent does (README).
 out="$top/tests/Security.Tests/bin/Debug/net48"
 cp "$(readlink -f "$(command -v mono)")" "$out/EMET_Agent"
+# Mono starts a managed program found on the PATH when it may be executed.
+chmod +x stubs/regsvr32/bin/Debug/net48/regsvr32.exe
 runner=$(ls "$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 
 run=$(mktemp -d)

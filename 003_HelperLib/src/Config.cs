@@ -15,41 +15,39 @@ namespace HelperLib
 		private const ReportingSettings DefaultReportingSettings =
 			ReportingSettings.EventLog | ReportingSettings.EnableTrayIconNotifications | ReportingSettings.Telemetry;
 
-		private RegistryKey Key;
+		private bool IsOpen;
 
 		/// <summary>
 		/// Opens the configuration key, creating it when asked, and says whether it is open.
+		/// Keys are opened again for each read, so values that another process changes are seen.
 		/// </summary>
 		public bool Init(bool readOnly, bool createIfMissing)
 		{
 			try
 			{
 				using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+				using (RegistryKey key = root.OpenSubKey(KeyName, !readOnly) ?? (createIfMissing ? root.CreateSubKey(KeyName) : null))
 				{
-					Key = root.OpenSubKey(KeyName, !readOnly);
-					if (Key == null && createIfMissing)
-					{
-						Key = root.CreateSubKey(KeyName);
-					}
+					IsOpen = key != null;
 				}
 			}
 			catch (Exception e)
 			{
 				Diagnostics.TraceError("Failed to open the configuration: {0}", e);
-				Key = null;
+				IsOpen = false;
 			}
 
-			return Key != null;
+			return IsOpen;
 		}
 
 		public ReportingSettings GetReportingSettings()
 		{
-			return (ReportingSettings)Convert.ToInt32(ReadValue(@"SysSettings", "ReportingSettings", (int)DefaultReportingSettings));
+			return (ReportingSettings)Convert.ToInt32(ReadValue(KeyName + @"\SysSettings", "ReportingSettings", (int)DefaultReportingSettings));
 		}
 
 		public ExploitAction GetExploitActionSetting()
 		{
-			return (ExploitAction)Convert.ToInt32(ReadValue(@"SysSettings", "ExploitAction", (int)ExploitAction.ErrorReporting));
+			return (ExploitAction)Convert.ToInt32(ReadValue(KeyName + @"\SysSettings", "ExploitAction", (int)ExploitAction.ErrorReporting));
 		}
 
 		/// <summary>
@@ -57,17 +55,12 @@ namespace HelperLib
 		/// </summary>
 		public string GetTrayIconMsg()
 		{
-			return Convert.ToString(ReadValue(@"SysSettings", "AgentCustomMessage", string.Empty));
+			return Convert.ToString(ReadValue(KeyName + @"\SysSettings", "AgentCustomMessage", string.Empty));
 		}
 
 		public bool GetAgentStartHiddenPolicySetting()
 		{
-			CheckInit();
-			using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-			using (RegistryKey policy = root.OpenSubKey(PolicyKeyName))
-			{
-				return policy != null && Convert.ToInt32(policy.GetValue("AgentStartHidden", 0)) != 0;
-			}
+			return Convert.ToInt32(ReadValue(PolicyKeyName, "AgentStartHidden", 0)) != 0;
 		}
 
 		/// <summary>
@@ -75,26 +68,22 @@ namespace HelperLib
 		/// </summary>
 		public bool IsPKISystemRegistered()
 		{
-			return Convert.ToInt32(ReadValue(null, "EMET_CE", 0)) != 0;
+			return Convert.ToInt32(ReadValue(KeyName, "EMET_CE", 0)) != 0;
 		}
 
-		private object ReadValue(string subKeyName, string valueName, object defaultValue)
+		private object ReadValue(string keyName, string valueName, object defaultValue)
 		{
 			CheckInit();
-			if (subKeyName == null)
+			using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+			using (RegistryKey key = root.OpenSubKey(keyName))
 			{
-				return Key.GetValue(valueName, defaultValue);
-			}
-
-			using (RegistryKey subKey = Key.OpenSubKey(subKeyName))
-			{
-				return subKey == null ? defaultValue : subKey.GetValue(valueName, defaultValue);
+				return key == null ? defaultValue : key.GetValue(valueName, defaultValue);
 			}
 		}
 
 		private void CheckInit()
 		{
-			if (Key == null)
+			if (!IsOpen)
 			{
 				throw new InvalidOperationException("The machine configuration is not open.");
 			}

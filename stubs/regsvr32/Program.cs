@@ -13,7 +13,8 @@ namespace Regsvr32
         private static int Main(string[] args)
         {
             bool unregister = Array.Exists(args, arg => arg.Equals("/u", StringComparison.OrdinalIgnoreCase));
-            string dll = Array.FindLast(args, arg => !arg.StartsWith("/"));
+            // Switches are a slash and one letter; anything else is the DLL's path.
+            string dll = Array.FindLast(args, arg => !(arg.Length == 2 && arg[0] == '/'));
             if (dll == null || !File.Exists(dll.Trim('"')))
             {
                 return DllNotFound;

@@ -75,7 +75,7 @@ namespace PKISubsystem
                 store.Open(OpenFlags.ReadOnly);
                 // The collection is taken before Close, and it stays usable after the store is
                 // closed.
-                var ret = store.Certificates;
+                var ret = new X509Certificate2Collection(store.Certificates);
                 store.Close();
                 return ret;
             }

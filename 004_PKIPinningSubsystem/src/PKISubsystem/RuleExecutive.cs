@@ -52,12 +52,6 @@ namespace PKISubsystem
                 return RuleResultCode.E_EXPIRED_PINNED_RULE_FOUND;
             }
 
-            string publicKeyHash;
-            using (SHA1 sha1 = SHA1.Create())
-            {
-                publicKeyHash = BitConverter.ToString(sha1.ComputeHash(rootCA.GetPublicKey())).Replace("-", string.Empty);
-            }
-
             foreach (UniqueCertificateIdentifier pinned in rule.ReferencedCertificates.TrustedCerts)
             {
                 if (string.Equals(pinned.IssuerName, rootCA.Issuer, StringComparison.OrdinalIgnoreCase) &&
@@ -69,6 +63,12 @@ namespace PKISubsystem
 
             if (rule.PublicKeyMatch)
             {
+                string publicKeyHash;
+                using (SHA1 sha1 = SHA1.Create())
+                {
+                    publicKeyHash = BitConverter.ToString(sha1.ComputeHash(rootCA.GetPublicKey())).Replace("-", string.Empty);
+                }
+
                 foreach (UniqueCertificateIdentifier pinned in rule.ReferencedCertificates.TrustedCerts)
                 {
                     if (string.Equals(pinned.PublicKeyHash, publicKeyHash, StringComparison.OrdinalIgnoreCase))
