@@ -359,7 +359,7 @@ namespace PKIPinningSubsystem
 
                                         if (Rule.AllowedCountry != null)
                                         {
-                                            ruleKey.SetValue("AllowedCountry", Rule.AllowedCountry, RegistryValueKind.String);
+                                            ruleKey.SetValue("AllowedCountry", Rule.AllowedCountry.ToString(), RegistryValueKind.String);
                                         }
                                         else
                                         {

@@ -236,7 +236,7 @@ namespace PKISubsystem {
                                         if (Rule.PublicKeyMatch == true)
                                             RuleKey.SetValue("PublicKeyMatch", Rule.PublicKeyMatch ? 1 : 0, RegistryValueKind.DWord);
                                         if (Rule.AllowedCountry != null)
-                                            RuleKey.SetValue("AllowedCountry", Rule.AllowedCountry, RegistryValueKind.String);
+                                            RuleKey.SetValue("AllowedCountry", Rule.AllowedCountry.ToString(), RegistryValueKind.String);
                                     }
                                     catch (Exception) {
                                         LogEvent(EventLogClientSender.Service, EventLogClientLevel.Error, Strings.STR_CannotCreateRegistryValue);
