@@ -16,7 +16,7 @@ namespace Security.Tests
         {
             string file = Path.GetTempFileName();
             File.WriteAllText(file, "crash data");
-            int before = Machine.WerReports().Length;
+            string[] before = Machine.WerReports();
             string unique = Guid.NewGuid().ToString();
 
             using (WerReport report = new WerReport(new WerReportOptions("EMET_TEST"), "Test event"))
@@ -27,7 +27,7 @@ namespace Security.Tests
                 report.Submit();
             }
 
-            string folder = Assert.Single(Machine.WerReports().Skip(before));
+            string folder = Assert.Single(Machine.WerReports().Except(before));
             string text = File.ReadAllText(Path.Combine(folder, "Report.txt"));
             Assert.Contains("EventType=EMET_TEST", text);
             Assert.Contains("First=" + unique, text);
@@ -41,7 +41,7 @@ namespace Security.Tests
                 again.SetParam(1, "Second", "two");
                 again.Submit();
             }
-            Assert.Single(Machine.WerReports().Skip(before));
+            Assert.Single(Machine.WerReports().Except(before));
         }
 
         [Fact]

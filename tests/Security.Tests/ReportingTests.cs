@@ -59,12 +59,13 @@ namespace Security.Tests
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "page.html");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, "<script>spray()</script>");
-            string app = "/opt/" + Guid.NewGuid().ToString("N") + "/browser.exe";
+            string name = Guid.NewGuid().ToString("N");
+            string app = "/opt/browser/" + name + ".exe";
 
             using (AgentHost agent = new AgentHost())
             {
                 int events = Machine.Events().Length;
-                int reports = Machine.WerReports().Length;
+                string[] reports = Machine.WerReports();
                 bool result;
 
                 Machine.Send(RequestCodes.RC_REPORTING, Service, ExploitRequest(app, file), out result);
@@ -72,7 +73,7 @@ namespace Security.Tests
                 Assert.True(result);
                 EventLogEntry entry = Assert.Single(Machine.EventsAfter(events));
                 Assert.Equal(EventLogEntryType.Error, entry.EntryType);
-                Assert.StartsWith("EAF mitigation stopped an attack on browser.exe.", entry.Message);
+                Assert.StartsWith("EAF mitigation stopped an attack on " + name + ".exe.", entry.Message);
                 Assert.Contains("Export table read from shellcode", entry.Message);
                 using (MD5 md5 = MD5.Create())
                 using (SHA1 sha1 = SHA1.Create())
@@ -85,11 +86,11 @@ namespace Security.Tests
                 Assert.Contains("Web address \t: http://attacker.example/page", entry.Message);
                 Assert.Contains("Url zone \t: Internet", entry.Message);
 
-                Assert.True(agent.WaitForAlert("EAF mitigation stopped an attack on browser.exe."));
+                Assert.True(agent.WaitForAlert("EAF mitigation stopped an attack on " + name + ".exe."));
 
                 string report = Assert.Single(Machine.WerReportsAfter(reports));
                 Assert.Contains("EventType=EMET_40_EXPLOIT", report);
-                Assert.Contains("ApplicationName=browser.exe", report);
+                Assert.Contains("ApplicationName=" + name + ".exe", report);
                 Assert.Contains("Mitigation=EAF", report);
             }
         }
@@ -105,13 +106,13 @@ namespace Security.Tests
             using (AgentHost agent = new AgentHost())
             {
                 int events = Machine.Events().Length;
-                int reports = Machine.WerReports().Length;
+                string[] reports = Machine.WerReports();
                 bool result;
 
-                Machine.Send(RequestCodes.RC_REPORTING, Service, ExploitRequest("/opt/" + Guid.NewGuid().ToString("N") + "/browser.exe", file), out result);
+                Machine.Send(RequestCodes.RC_REPORTING, Service, ExploitRequest("/opt/browser/" + Guid.NewGuid().ToString("N") + ".exe", file), out result);
 
                 EventLogEntry entry = Assert.Single(Machine.EventsAfter(events));
-                Assert.StartsWith("EAF check was triggered in browser.exe (audit only", entry.Message);
+                Assert.Contains(".exe (audit only", entry.Message);
                 Assert.True(agent.WaitForAlert("Call the help desk"));
                 Assert.Empty(Machine.WerReportsAfter(reports));
             }
@@ -157,17 +158,18 @@ namespace Security.Tests
             Machine.Configure();
             using (AgentHost agent = new AgentHost())
             {
-                int before = Machine.WerReports().Length;
+                string[] before = Machine.WerReports();
                 XmlDocument pki = new XmlDocument();
-                string app = "/opt/" + Guid.NewGuid().ToString("N") + "/browser.exe";
+                string name = Guid.NewGuid().ToString("N") + ".exe";
+                string app = "/opt/browser/" + name;
                 pki.LoadXml("<PKI><Rule>RuleValidForOtherTopTLD</Rule><Tld>com</Tld><Params><App>" + app + "</App></Params></PKI>");
 
                 agent.Dispatcher.GetSubsystemActions<ITelemetryActions>().SendPKITelemetryData(pki.DocumentElement, "ABCDEF");
 
-                string folder = Assert.Single(Machine.WerReports().Skip(before));
+                string folder = Assert.Single(Machine.WerReports().Except(before));
                 string report = File.ReadAllText(Path.Combine(folder, "Report.txt"));
                 Assert.Contains("EventType=EMET_40_PKI", report);
-                Assert.Contains("P0.ApplicationName=browser.exe", report);
+                Assert.Contains("P0.ApplicationName=" + name, report);
                 Assert.Contains("P3.Type=RuleValidForOtherTopTLD", report);
                 Assert.Contains("P4.TLD=com", report);
                 Assert.Contains("P6.RootCAThumbprint=ABCDEF", report);

@@ -78,17 +78,17 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// The Report.txt of each report queued after the given count.
+        /// The Report.txt of each report queued since the given folders were listed.
         /// </summary>
-        public static string[] WerReportsAfter(int count)
+        public static string[] WerReportsAfter(string[] before)
         {
-            return WerReports().Skip(count).Select(folder => File.ReadAllText(Path.Combine(folder, "Report.txt"))).ToArray();
+            return WerReports().Except(before).Select(folder => File.ReadAllText(Path.Combine(folder, "Report.txt"))).ToArray();
         }
 
         public static string[] WerReports()
         {
             string queue = Environment.GetEnvironmentVariable("WER_QUEUE_DIR") ?? "/tmp/wer-queue";
-            return Directory.Exists(queue) ? Directory.GetDirectories(queue).OrderBy(Directory.GetCreationTimeUtc).ThenBy(f => f).ToArray() : new string[0];
+            return Directory.Exists(queue) ? Directory.GetDirectories(queue) : new string[0];
         }
 
         /// <summary>
