@@ -10,20 +10,12 @@ namespace HelperLib
 	{
 		public enum WER_REPORT_TYPE
 		{
-			WerReportNonCritical = 0,
-			WerReportCritical = 1,
-			WerReportApplicationCrash = 2,
-			WerReportApplicationHang = 3,
-			WerReportKernel = 4,
-			WerReportInvalid = 5
+			WerReportNonCritical = 0
 		}
 
 		public enum WER_CONSENT
 		{
-			WerConsentNotAsked = 1,
-			WerConsentApproved = 2,
-			WerConsentDenied = 3,
-			WerConsentAlwaysPrompt = 4
+			WerConsentApproved = 2
 		}
 
 		[Flags]
@@ -49,10 +41,6 @@ namespace HelperLib
 
 		public enum WER_FILE_TYPE
 		{
-			WerFileTypeMicrodump = 1,
-			WerFileTypeMinidump = 2,
-			WerFileTypeHeapdump = 3,
-			WerFileTypeUserDocument = 4,
 			WerFileTypeOther = 5
 		}
 
@@ -60,8 +48,7 @@ namespace HelperLib
 		public enum WER_FILE_FLAGS : uint
 		{
 			NONE = 0,
-			WER_FILE_DELETE_WHEN_DONE = 1,
-			WER_FILE_ANONYMOUS_DATA = 2
+			WER_FILE_DELETE_WHEN_DONE = 1
 		}
 
 		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -12,9 +12,7 @@ namespace DevExpress.Utils
 {
     public enum DefaultBoolean
     {
-        True,
-        False,
-        Default
+        False
     }
 
     /// <summary>
@@ -158,13 +156,11 @@ namespace DevExpress.XtraBars.Ribbon
 {
     public enum RibbonControlStyle
     {
-        Default,
         MacOffice
     }
 
     public enum ShowPageHeadersMode
     {
-        Default,
         ShowOnMultiplePages
     }
 
