@@ -21,6 +21,7 @@ namespace HelperLib
 		private IDispatcherActions DispatcherActions;
 		private Thread Listener;
 		private NamedPipeServerStream ServerPipe;
+		private readonly object ServerLock = new object();
 		private volatile bool Disposed;
 
 		protected BaseSubsystemClient(bool createServer)
@@ -104,18 +105,19 @@ namespace HelperLib
 
 		private void Listen()
 		{
+			NamedPipeServerStream next = null;
 			while (!Disposed)
 			{
 				try
 				{
-					using (NamedPipeServerStream pipe = new NamedPipeServerStream(ChannelName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances))
+					using (NamedPipeServerStream pipe = next ?? NextServerPipe())
 					{
-						ServerPipe = pipe;
+						next = null;
 						pipe.WaitForConnection();
-						if (!Disposed)
-						{
-							Serve(pipe);
-						}
+						// The next instance listens before this one is let go: under Mono the instances
+						// of a name share one socket, which closes with the last of them.
+						next = NextServerPipe();
+						Serve(pipe);
 					}
 				}
 				catch (Exception e)
@@ -125,6 +127,23 @@ namespace HelperLib
 						Diagnostics.TraceError("Failed to serve a request on {0}: {1}", ChannelName, e);
 					}
 				}
+			}
+		}
+
+		/// <summary>
+		/// A new server instance, the one that Dispose closes. Throws once the client is disposed.
+		/// </summary>
+		private NamedPipeServerStream NextServerPipe()
+		{
+			lock (ServerLock)
+			{
+				if (Disposed)
+				{
+					throw new ObjectDisposedException(ChannelName);
+				}
+
+				ServerPipe = new NamedPipeServerStream(ChannelName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+				return ServerPipe;
 			}
 		}
 
@@ -146,7 +165,7 @@ namespace HelperLib
 
 			if (request.ReplyType != RequestReplyType.NoReply)
 			{
-				XmlElement reply = document.CreateElement("Reply");
+				XmlElement reply = new XmlDocument().CreateElement("Reply");
 				reply.SetAttribute("Result", result.ToString());
 				reply.SetAttribute("Code", request.ReplyCode.ToString());
 				reply.InnerText = request.ReplyValue ?? string.Empty;
@@ -158,11 +177,13 @@ namespace HelperLib
 
 		public void Dispose()
 		{
-			Disposed = true;
-			NamedPipeServerStream pipe = ServerPipe;
-			if (pipe != null)
+			lock (ServerLock)
 			{
-				pipe.Dispose();
+				Disposed = true;
+				if (ServerPipe != null)
+				{
+					ServerPipe.Dispose();
+				}
 			}
 
 			if (Listener != null)

@@ -95,6 +95,22 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ChannelAnswersRequestsSentOneAfterAnother()
+        {
+            ConfigurePinning(0);
+            using (new AgentHost())
+            {
+                for (int i = 0; i < 50; i++)
+                {
+                    bool result;
+                    SubsystemMessage reply = Machine.Send(RequestCodes.PKIPinning, 0, Check("unpinned.example", App(), "leaf", "rootA"), out result);
+                    Assert.True(result, "request " + i);
+                    Assert.Equal("Yes", reply.ReplyValue);
+                }
+            }
+        }
+
+        [Fact]
         public void CryptoEventReportsAMismatch()
         {
             ConfigurePinning(Machine.AllReporting);
