@@ -17,6 +17,7 @@ namespace Security.Tests
         /// <summary>
         /// Pins pinned.example to root A; the other sites pin root B, so root A breaks their
         /// country rule, or, for exception.example, passes every rule of a root it does not pin.
+        /// plain.example's blocking rule leaves out every optional value.
         /// </summary>
         private static void ConfigurePinning(int reportingSettings)
         {
@@ -27,14 +28,16 @@ namespace Security.Tests
             PinRule blocking = PinningTests.Rule("Blocking B", "DE", true, rootB);
             PinRule soft = PinningTests.Rule("Soft B", "DE", false, rootB);
             PinRule exception = PinningTests.Rule("Exception B", "US", true, rootB);
+            PinRule plain = new PinRule("Plain B", soft.ReferencedCertificates, PinningTests.NextYear, 0, DisallowedDigests.None, null, false, true);
             PinnedSiteListClass sites = new PinnedSiteListClass
             {
                 new PinnedSite("pinned.example", true, 0, pinsA),
                 new PinnedSite("blocked.example", true, 0, blocking),
                 new PinnedSite("unblocked.example", true, 0, soft),
-                new PinnedSite("exception.example", true, 0, exception)
+                new PinnedSite("exception.example", true, 0, exception),
+                new PinnedSite("plain.example", true, 0, plain)
             };
-            Assert.True(new PKIPinningSubsystem.PKIConfigManager(null).WriteRegistryConfiguration(sites, new PinRuleListClass { pinsA, blocking, soft, exception }));
+            Assert.True(new PKIPinningSubsystem.PKIConfigManager(null).WriteRegistryConfiguration(sites, new PinRuleListClass { pinsA, blocking, soft, exception, plain }));
             Assert.True(new CertificateStoreManager().ImportCertToStore("Root", StoreLocation.CurrentUser, PinningTests.CertificatePath("rootA")));
         }
 
@@ -136,6 +139,11 @@ namespace Security.Tests
                 Assert.Contains("EventType=EMET_40_PKI", report);
                 Assert.Contains("Type=1", report);
                 Assert.Contains("RootCAThumbprint=" + PinningTests.Certificate("rootA").Thumbprint, report);
+
+                events = Machine.Events().Length;
+                Machine.Send(RequestCodes.DO_CRYPTO_EVENT, 0, Check("plain.example", App(), "leaf", "rootA"), out result);
+                Assert.Equal(EventLogEntryType.Error, Assert.Single(Machine.EventsAfter(events)).EntryType);
+                Assert.True(agent.WaitForAlert("The certificate of plain.example does not match pinning rule Plain B of site plain.example."));
             }
         }
     }

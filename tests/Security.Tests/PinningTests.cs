@@ -15,7 +15,7 @@ namespace Security.Tests
 {
     public class PinningTests
     {
-        private static readonly DateTime NextYear = new DateTime(DateTime.Now.Year + 1, 1, 1);
+        internal static readonly DateTime NextYear = new DateTime(DateTime.Now.Year + 1, 1, 1);
 
         internal static string CertificatePath(string name)
         {

@@ -13,6 +13,7 @@ using System.IO;
 using RuleResultCode = PKIPinningSubsystem.RuleResultCode;
 using TelemetryRuleResult = PKIPinningSubsystem.TelemetryRuleResult;
 using X509Certificate3 = PKIPinningSubsystem.X509Certificate3;
+using PKIConfigManager = PKIPinningSubsystem.PKIConfigManager;
 
 namespace HelperProcess
 {
