@@ -66,9 +66,20 @@ namespace Security.Tests
                 return new EventLogEntry[0];
             }
 
-            using (EventLog log = new EventLog("Application"))
+            for (int attempt = 0; ; attempt++)
             {
-                return log.Entries.Cast<EventLogEntry>().Where(e => e.Source == "EMET").ToArray();
+                try
+                {
+                    using (EventLog log = new EventLog("Application"))
+                    {
+                        return log.Entries.Cast<EventLogEntry>().Where(e => e.Source == "EMET").ToArray();
+                    }
+                }
+                catch (SystemException) when (attempt < 20)
+                {
+                    // Mono's file event log creates an entry's file before it writes it: read again.
+                    Thread.Sleep(50);
+                }
             }
         }
 
