@@ -36,11 +36,12 @@ namespace HelperProcess
         /// </summary>
         private void InitializeComponent()
         {
+            this.components = new System.ComponentModel.Container();
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(TrayIconForm));
             this.TrayIconMenu = new System.Windows.Forms.ContextMenuStrip();
             this.mnuOpenEMET = new System.Windows.Forms.ToolStripMenuItem();
             this.mnuHideTrayIcon = new System.Windows.Forms.ToolStripMenuItem();
-            this.TrayIcon = new System.Windows.Forms.NotifyIcon();
+            this.TrayIcon = new System.Windows.Forms.NotifyIcon(this.components);
             this.TrayIconAlertControl = new DevExpress.XtraBars.Alerter.AlertControl();
             this.imageCollection1 = new DevExpress.Utils.ImageCollection();
             this.gbDebug = new DevExpress.XtraEditors.GroupControl();

@@ -32,7 +32,7 @@ namespace HelperProcess
             if ((Stage == SubsystemInitStage.DaInitializeSecondStage) || (Stage == SubsystemInitStage.DaInitializeThirdStage))
             {
                 var Config = DispActions.GetMachineConfig();
-                lock (Config)
+                if (Config != null) lock (Config)
                 {
                     try
                     {

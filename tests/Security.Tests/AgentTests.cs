@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using HelperLib;
+using HelperProcess;
 using Xunit;
 
 namespace Security.Tests
@@ -19,6 +20,18 @@ namespace Security.Tests
                 Assert.True(((NotifyIcon)agent.Field("TrayIcon")).Visible);
                 Assert.True(TrayIconSubsystemClient.TrayIconDisplayMessageQuick("Blocked <b>evil.exe</b><br>by DEP"));
                 Assert.True(agent.WaitForAlert("Blocked evil.exe" + Environment.NewLine + "by DEP"));
+            }
+        }
+
+        [Fact]
+        public void SubsystemsInitializeWithoutAMachineConfiguration()
+        {
+            Dispatcher dispatcher = new Dispatcher(null);
+            using (TrayIconForm form = new TrayIconForm())
+            {
+                dispatcher.Register(form);
+                dispatcher.Initialize();
+                Assert.True(((NotifyIcon)typeof(TrayIconForm).GetField("TrayIcon", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form)).Visible);
             }
         }
 
