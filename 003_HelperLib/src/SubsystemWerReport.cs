@@ -52,7 +52,7 @@ namespace HelperLib
 				int result = NativeMethods.WerReportCloseHandle(ReportHandle);
 				if (result != 0)
 				{
-					var err = new Win32Exception();
+					var err = new Win32Exception(result);
 					throw new Exception(string.Format("WerReportCloseHandle: Error: {0}", err.Message), err);
 				}
 
@@ -72,7 +72,7 @@ namespace HelperLib
 
 			if (hr != 0)
 			{
-				var err = new Win32Exception();
+				var err = new Win32Exception(hr);
 				throw new Exception(string.Format("WerReportAddFile: Failed for file {0}, Error: {1}", fileName, err.Message), err);
 			}
 		}
@@ -104,7 +104,8 @@ namespace HelperLib
 
 				if (result != 0)
 				{
-					var err = new Win32Exception();
+					GC.SuppressFinalize(this);
+					var err = new Win32Exception(result);
 					throw new Exception(string.Format("WerReportCreate: Error: {0}", err.Message), err);
 				}
 			}
@@ -159,7 +160,7 @@ namespace HelperLib
 			int err = NativeMethods.WerReportSubmit(this.ReportHandle, NativeMethods.WER_CONSENT.WerConsentApproved, this.Options.SubmitFlags, ref result);
 			if (err != 0)
 			{
-				var ex = new Win32Exception();
+				var ex = new Win32Exception(err);
 				throw new Exception(string.Format("WerReportSubmit: Error: {0}", ex.Message), ex);
 			}
 
@@ -205,7 +206,7 @@ namespace HelperLib
 
 			if (hr != 0)
 			{
-				var err = new Win32Exception();
+				var err = new Win32Exception(hr);
 				throw new Exception(string.Format("WerReportSetParameter: Failed for parameter {0}, Error: {1}", name, err.Message), err);
 			}
 		}

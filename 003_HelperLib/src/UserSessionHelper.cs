@@ -98,6 +98,7 @@ namespace HelperLib
 				{
 					throw new Win32Exception(Marshal.GetLastWin32Error());
 				}
+				token.Close();
 
 				return tokenDuplicate;
 			}
@@ -375,7 +376,7 @@ namespace HelperLib
 				IntPtr ptrConnectState = IntPtr.Zero;
 				int sessionInfoSize;
 
-				if (NativeMethods.WTSQuerySessionInformation(NativeMethods.WTS_CURRENT_SERVER_HANDLE, NativeMethods.WTS_CURRENT_SESSION, NativeMethods.WTS_INFO_CLASS.WTSConnectState, out ptrConnectState, out sessionInfoSize))
+				if (Process.GetCurrentProcess().SessionId != 0 && NativeMethods.WTSQuerySessionInformation(NativeMethods.WTS_CURRENT_SERVER_HANDLE, NativeMethods.WTS_CURRENT_SESSION, NativeMethods.WTS_INFO_CLASS.WTSConnectState, out ptrConnectState, out sessionInfoSize))
 				{
 					NativeMethods.WTS_CONNECTSTATE_CLASS connectState = (NativeMethods.WTS_CONNECTSTATE_CLASS)Marshal.ReadInt32(ptrConnectState);
 
@@ -389,8 +390,8 @@ namespace HelperLib
 				}
 				else
 				{
-					// Falls back to the console session when the current session cannot be
-					// queried.
+					// Falls back to the console session when the current session is session 0,
+					// where services run, or cannot be queried.
 					_FirstActiveUserSession = NativeMethods.WTSGetActiveConsoleSessionId();
 					if (_FirstActiveUserSession == -1)
 					{
