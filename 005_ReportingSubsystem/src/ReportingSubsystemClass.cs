@@ -35,7 +35,7 @@ namespace ReportingSubsystem
                 // Get a reference to the machine configuration object
                 MachineConfig = DispatcherActions.GetMachineConfig();
 
-                lock (MachineConfig)
+                if (MachineConfig != null) lock (MachineConfig)
                 {
                     try
                     {

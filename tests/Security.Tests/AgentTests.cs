@@ -26,12 +26,15 @@ namespace Security.Tests
         [Fact]
         public void SubsystemsInitializeWithoutAMachineConfiguration()
         {
-            Dispatcher dispatcher = new Dispatcher(null);
-            using (TrayIconForm form = new TrayIconForm())
+            TrayIconForm form;
+            Dispatcher dispatcher = Program.CreateAgent(null, out form);
+            try
             {
-                dispatcher.Register(form);
-                dispatcher.Initialize();
                 Assert.True(((NotifyIcon)typeof(TrayIconForm).GetField("TrayIcon", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form)).Visible);
+            }
+            finally
+            {
+                dispatcher.Deinitialize();
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using HelperLib;
@@ -56,7 +57,7 @@ namespace Security.Tests
         [Fact]
         public void PinningRequestRepliesWithTheDecision()
         {
-            ConfigurePinning((int)(ReportingSettings.EventLog | ReportingSettings.EnableTrayIconNotifications));
+            ConfigurePinning(Machine.AllReporting);
             using (AgentHost agent = new AgentHost())
             {
                 int before = Machine.Events().Length;
@@ -94,6 +95,11 @@ namespace Security.Tests
 
                 Machine.Send(RequestCodes.PKIPinning, 0, Check("blocked.example", App(), "leaf"), out result);
                 Assert.False(result);
+
+                // Status and Params are optional: telemetry is queued without them.
+                string[] reports = Machine.WerReports();
+                Machine.Send(RequestCodes.PKIPinning, 0, "<Certificate><Cert>" + PinningTests.Hex(PinningTests.Certificate("leaf")) + "</Cert><Cert>" + PinningTests.Hex(PinningTests.Certificate("rootA")) + "</Cert></Certificate>", out result);
+                Assert.True(Machine.WaitFor(() => Machine.WerReportsAfter(reports).Length == 1));
             }
         }
 
@@ -121,6 +127,7 @@ namespace Security.Tests
             {
                 int events = Machine.Events().Length;
                 string[] reports = Machine.WerReports();
+                string[] temporaryFiles = Directory.GetFiles(Path.GetTempPath(), "*.tmp");
                 bool result;
 
                 Machine.Send(RequestCodes.DO_CRYPTO_EVENT, 0, Check("pinned.example", App(), "leaf", "rootA"), out result);
@@ -139,6 +146,7 @@ namespace Security.Tests
                 Assert.Contains("EventType=EMET_40_PKI", report);
                 Assert.Contains("Type=1", report);
                 Assert.Contains("RootCAThumbprint=" + PinningTests.Certificate("rootA").Thumbprint, report);
+                Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "*.tmp").Except(temporaryFiles));
 
                 events = Machine.Events().Length;
                 Machine.Send(RequestCodes.DO_CRYPTO_EVENT, 0, Check("plain.example", App(), "leaf", "rootA"), out result);

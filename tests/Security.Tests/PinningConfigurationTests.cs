@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using PKIPinningSubsystem;
@@ -80,10 +81,27 @@ namespace Security.Tests
             Assert.Equal(4, readSites.Count);
             Assert.All(readSites.Where(s => s.DomainName != "c.example"), s => Assert.Same(imported, s.PinRuleRef));
 
+            // A site may hold its own copy of a listed rule.
+            PinnedSiteListClass copySites = new PinnedSiteListClass { new PinnedSite("e.example", true, 0, PinningTests.Rule("Rule One", "US", true, PinningTests.Certificate("rootA"))) };
+            Assert.True(manager.WriteRegistryConfiguration(copySites, rules), (string)manager.Err);
+            Assert.True(manager.ReadRegistryConfiguration(out readSites, out readRules));
+            Assert.Equal("Rule One", Assert.Single(readSites).PinRuleRef.Name);
+
             Assert.True(manager.DeleteAllSites());
             Assert.True(manager.ReadRegistryConfiguration(out readSites, out readRules));
             Assert.Empty(readSites);
             Assert.Empty(readRules);
+        }
+
+        [Fact]
+        public void RulesAndSitesHashAsTheyCompare()
+        {
+            PinRule unnamed = new PinRule();
+            Assert.True(unnamed.Expiration > DateTime.Now);
+            Assert.Contains(unnamed, new HashSet<PinRule> { unnamed });
+
+            HashSet<PinnedSite> sites = new HashSet<PinnedSite> { new PinnedSite("a.example", true, 0, null) };
+            Assert.Contains(new PinnedSite("A.Example", false, 0, null), sites);
         }
 
         [Fact]

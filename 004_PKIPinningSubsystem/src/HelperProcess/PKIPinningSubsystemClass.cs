@@ -50,7 +50,7 @@ namespace HelperProcess
             if (Stage == SubsystemInitStage.SubsystemInitGet3rdPartyObjects || Stage == SubsystemInitStage.SubsystemInitFinal)
             {
                 Cfg = DispActions.GetMachineConfig();
-                lock (Cfg)
+                if (Cfg != null) lock (Cfg)
                 {
                     try
                     {
@@ -286,7 +286,7 @@ namespace HelperProcess
             {
                 string AppName = string.Empty;
                 string AppVersion = string.Empty;
-                XmlNode appNode = xnParams.SelectSingleNode("App");
+                XmlNode appNode = xnParams == null ? null : xnParams.SelectSingleNode("App");
                 if (appNode != null)
                 {
                     AppName = appNode.InnerText;
@@ -305,11 +305,14 @@ namespace HelperProcess
                     rw.SetParam(5, "LocaleID", usCulture);
                     rw.SetParam(6, "RootCAThumbprint", rootCAThumbPrint);
 
-                    // A unique temp name with its extension changed to .xml. The file is handed to
-                    // the report with the delete-when-done flag.
-                    tempCertChainFilePath = System.IO.Path.ChangeExtension(System.IO.Path.GetTempFileName(), ".xml");
+                    // A unique temp name with its extension changed to .xml; the empty file that
+                    // reserved the name is deleted. The file is handed to the report with the
+                    // delete-when-done flag.
+                    string tempFileName = System.IO.Path.GetTempFileName();
+                    tempCertChainFilePath = System.IO.Path.ChangeExtension(tempFileName, ".xml");
+                    File.Delete(tempFileName);
                     File.WriteAllText(tempCertChainFilePath, HelperLib.Util.ToIndentedXml("<PKI><Rule>" + pkiTelemResult.ToString() + "</Rule><Tld>" + matchingTLD + "</Tld>" +
-                        xnCertificateChain.OuterXml + xnStatus.OuterXml + xnParams.OuterXml + "<Ip>" + resolvedIP + "</Ip></PKI>"));
+                        xnCertificateChain.OuterXml + (xnStatus == null ? "" : xnStatus.OuterXml) + (xnParams == null ? "" : xnParams.OuterXml) + "<Ip>" + resolvedIP + "</Ip></PKI>"));
                     rw.AddFile(tempCertChainFilePath, NativeMethods.WER_FILE_TYPE.WerFileTypeOther, NativeMethods.WER_FILE_FLAGS.WER_FILE_DELETE_WHEN_DONE);
                     rw.Submit();
                     rw.Close();

@@ -85,11 +85,12 @@ namespace PKIPinningSubsystem
                                  EventLogClientLevel.Warning,
                                  Strings.STR_CannotAccessRegistryKey + @"Software\Microsoft\EMET\_settings_\Pinning\" + pinningSubkeyName);
 
+                        pinningKey.Close();
                         return subKey;
                     }
 
                     // Only the returned key stays open. The intermediate pinningKey is closed
-                    // here, but on the early null returns above it is left open.
+                    // here and on the null return above.
                     subKey = sitesKey;
                     pinningKey.Close();
                     root.Close();
@@ -121,9 +122,9 @@ namespace PKIPinningSubsystem
 
             /*
              * PinRulse are instantiated only once, and Sites can
-             * point to the same PinRule. We must be able to distinguish 
-             * two references to the same object from two distinct copies
-             * of the same object, with the same values
+             * point to the same PinRule. Two references to the same
+             * object and two distinct copies of the same object, with
+             * the same values, get the same ID
              */
 
             XmlElement Rs = DestNode.OwnerDocument.CreateElement("PinRules");
@@ -131,8 +132,9 @@ namespace PKIPinningSubsystem
 
             foreach (PinRule Rule in Rules)
             {
-                // The dictionary uses the PinRule's own equality. A rule object that appears twice
-                // in Rules is written once, and every site that references it maps to the same ID.
+                // The dictionary uses the PinRule's own equality. A rule that appears twice in
+                // Rules, or an equal copy of it, is written once, and every site that references
+                // either maps to the same ID.
                 if (dict.ContainsKey(Rule) == false)
                 {
                     // The "B" format gives a braced GUID. ReadXMLConfiguration parses this text
@@ -431,7 +433,7 @@ namespace PKIPinningSubsystem
                         try
                         {
                             // A site whose rule is not in Rules throws here. The outer catch logs
-                            // it and skips only that site, and the write still returns true.
+                            // it and the write returns false.
                             string RuleGuid = rulesIdDict[Item.PinRuleRef];
 
                             using (RegistryKey pinnedSiteKey = LM.CreateSubKey(Guid.NewGuid().ToString("B")))
@@ -473,6 +475,7 @@ namespace PKIPinningSubsystem
                             LogEvent(EventLogClientSender.PKISvc,
                                     EventLogClientLevel.Warning,
                                     Strings.STR_CannotAccessRegistryKey + "\n" + e.ToString());
+                            return false;
                         }
 
                     }

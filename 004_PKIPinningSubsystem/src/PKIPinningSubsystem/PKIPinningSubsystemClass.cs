@@ -296,7 +296,7 @@ namespace PKIPinningSubsystem
 
                 // Reads the tray text and reporting flags from machine configuration. Failures are
                 // ignored and the earlier values are kept.
-                lock (MachineConfig)
+                if (null != MachineConfig) lock (MachineConfig)
                 {
                     try {
                         if (null != MachineConfig) {
@@ -602,8 +602,8 @@ namespace PKIPinningSubsystem
                         xeTelemetry.AppendChild(xeTld);
 
                         xeTelemetry.AppendChild(xmlDoc.ImportNode(xnCertificateChain, true));
-                        xeTelemetry.AppendChild(xmlDoc.ImportNode(xnStatus, true));
-                        xeTelemetry.AppendChild(xmlDoc.ImportNode(xnParams, true));
+                        if (null != xnStatus) xeTelemetry.AppendChild(xmlDoc.ImportNode(xnStatus, true));
+                        if (null != xnParams) xeTelemetry.AppendChild(xmlDoc.ImportNode(xnParams, true));
 
                         var xeResolveIp = xmlDoc.CreateElement("Ip");
                         xeResolveIp.InnerText = certCheckItem.ResolvedIP;

@@ -61,11 +61,12 @@ namespace PKISubsystem {
 
                     if (NewKey == null) {
                         LogEvent(EventLogClientSender.Service, EventLogClientLevel.Error, Strings.STR_CannotAccessRegistryKey + @"Software\Microsoft\EMET\_settings_\Pinning\PinRules");
+                        SubKey.Close();
                         return ret;
                     }
                     ret = NewKey;
-                    // The intermediate key is closed here on success only. On the early returns it
-                    // is left open until it is collected.
+                    // The intermediate key is closed here and on the null return above. When
+                    // opening throws it is left open until it is collected.
                     SubKey.Close();
                     LM.Close();
                 }
@@ -275,9 +276,8 @@ namespace PKISubsystem {
                     foreach (PinnedSite Site in Sites) {
                         try {
                             // This lookup throws KeyNotFoundException when a site's rule is not in
-                            // Rules. The catch below logs it and moves on, so such a site is
-                            // dropped while the method still returns true. Each rule is found by
-                            // object reference unless PinRule overrides equality.
+                            // Rules. The catch below logs it and the method returns false. Each
+                            // rule is found by PinRule's value equality.
                             string rule_id = rule_ids[Site.PinRuleRef];
                             // Site subkeys get fresh GUID names on every write, so a site has no
                             // stable id across saves. The site's link to its rule is kept only in
@@ -302,6 +302,7 @@ namespace PKISubsystem {
                         catch (Exception ex) {
                             LogEvent(EventLogClientSender.Service, EventLogClientLevel.Error, Strings.STR_CannotAccessRegistryKey
                                         + "\n" + ex.ToString());
+                            return false;
                         }
                     }
                 }

@@ -194,14 +194,15 @@ namespace PKISubsystem
         }
 
         /// <summary>
-        /// A sum of the identifiers' hash codes. The sum does not depend on list order.
+        /// A sum of the hash codes of the identifiers' text, so equal lists hash alike. The sum
+        /// does not depend on list order.
         /// </summary>
         public override int GetHashCode()
         {
             int hashValue = 0;
             foreach(var item in this.TrustedCerts)
             {
-                hashValue += item.GetHashCode();
+                hashValue += item.ToString().GetHashCode();
             }
 
             return hashValue;
@@ -307,7 +308,7 @@ namespace PKISubsystem
         /// </summary>
         public PinRule()
         {
-            DateTime now = new DateTime();
+            DateTime now = DateTime.Now;
             _Expiration = now.AddYears(1);
             // Each new rule takes the next id from the shared counter.
             id = ++RID;
@@ -377,7 +378,7 @@ namespace PKISubsystem
             }
 
             // The whole members must be compared, as favour not to match distinct objects with same name, it's cristically dangerous
-            return (this.Name == p.Name && this.ReferencedCertificates.Equals(p.ReferencedCertificates)
+            return (this.Name == p.Name && object.Equals(this.ReferencedCertificates, p.ReferencedCertificates)
                 && this.Expiration == p.Expiration && this.MinKeyLength == p.MinKeyLength &&
                 this.DisallowedDigests == p.DisallowedDigests && object.Equals(this.AllowedCountry, p.AllowedCountry) &&
                 this.PublicKeyMatch == p.PublicKeyMatch);
@@ -390,7 +391,7 @@ namespace PKISubsystem
         /// <returns>The hash code for this object.</returns>
         public override Int32 GetHashCode()
         {
-            Int32 hashValue = this.Name.GetHashCode() + this.ReferencedCertificates.GetHashCode() + this.Expiration.GetHashCode() + MinKeyLength.GetHashCode();
+            Int32 hashValue = (this.Name ?? String.Empty).GetHashCode() + (this.ReferencedCertificates == null ? 0 : this.ReferencedCertificates.GetHashCode()) + this.Expiration.GetHashCode() + MinKeyLength.GetHashCode();
             // NoDigest and AllowedCountry are added only when present, so a rule without them
             // hashes from the remaining fields only.
             if (this.DisallowedDigests != DisallowedDigests.None)

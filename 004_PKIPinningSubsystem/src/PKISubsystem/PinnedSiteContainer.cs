@@ -101,7 +101,7 @@ namespace PKISubsystem
 
         public override int GetHashCode()
         {
-            return this.DomainName.GetHashCode() + this.Active.GetHashCode() + this.PinRuleRef.GetHashCode();
+            return StringComparer.InvariantCultureIgnoreCase.GetHashCode(this.DomainName);
         }
     }
 }
