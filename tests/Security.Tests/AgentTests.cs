@@ -30,7 +30,7 @@ namespace Security.Tests
             Dispatcher dispatcher = Program.CreateAgent(null, out form);
             try
             {
-                Assert.True(((NotifyIcon)typeof(TrayIconForm).GetField("TrayIcon", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form)).Visible);
+                Assert.True(((NotifyIcon)AgentHost.Field(form, "TrayIcon")).Visible);
             }
             finally
             {

@@ -190,7 +190,12 @@ namespace Security.Tests
 
         public object Field(string name)
         {
-            return typeof(TrayIconForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Form);
+            return Field(Form, name);
+        }
+
+        public static object Field(TrayIconForm form, string name)
+        {
+            return typeof(TrayIconForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
         }
 
         public void Dispose()
