@@ -4,7 +4,7 @@
 set -eu
 cd "$(dirname "$0")"
 top=$(pwd)
-out="$top/001_HelperProcess/bin/Debug/net48"
+out="$top/HelperProcess/bin/Debug/net48"
 
 if [ ! -f "$out/EMET_Agent.exe" ] || [ ! -f "$out/libwer.so" ] || ! command -v mono >/dev/null 2>&1; then
   ./build.sh
