@@ -5,7 +5,7 @@ namespace DevExpress.UserSkins
 		public HighContrast()
 		{
 		}
-		public string[] SkinInfo1
+		public string[] SkinInfo
 		{
 			get
 			{

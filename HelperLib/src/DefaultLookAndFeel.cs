@@ -24,7 +24,7 @@ namespace HelperLib
 		/// </summary>
 		public void SetDefaultLookAndFeel()
 		{
-			string skinName = SystemInformation.HighContrast ? new HighContrast().SkinInfo1[0] : NormalSkinName;
+			string skinName = SystemInformation.HighContrast ? new HighContrast().SkinInfo[0] : NormalSkinName;
 			if (skinName == SkinName)
 			{
 				return;

@@ -129,7 +129,7 @@ namespace Security.Tests
 
             Assert.Equal(new[] { Tuple.Create("DNS Name", "pinned.example") }, leaf.SubjectAlternativeNames);
             Assert.Equal("pinned.example", leaf.v3Subject);
-            Assert.Equal(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, leaf.ExtendedKeyUsages);
+            Assert.Equal(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, leaf.KeyUsages);
             Assert.Equal(2048, leaf.PublicModulusBitLength);
             Assert.Equal("sha256RSA", leaf.SignatureAlgorithmName);
             Assert.Equal("US", leaf.Country.TwoLetterISORegionName);

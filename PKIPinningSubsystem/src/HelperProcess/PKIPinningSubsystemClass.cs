@@ -364,17 +364,17 @@ namespace HelperProcess
             // The first child is the end-entity certificate and the last child is the root. A
             // single-node chain was already rejected as an Error.
             string certEndEntityBytesStr = xnCertificateChain.FirstChild.InnerText;
-            string certRootCABytes = xnCertificateChain.LastChild.InnerText;
+            string certRootCABytesStr = xnCertificateChain.LastChild.InnerText;
 
             // Accept a certificate chain that recently passed the check for the same server without checking it again.
-            string cacheKey = CAPIServerName + "\n" + certEndEntityBytesStr + "\n" + certRootCABytes;
+            string cacheKey = CAPIServerName + "\n" + certEndEntityBytesStr + "\n" + certRootCABytesStr;
             // The cache is shared between requestor threads, so every access happens under this
             // lock.
             lock (cachedCerts)
             {
                 foreach (var item in this.cachedCerts)
                 {
-                    if (item.certBytes.Equals(cacheKey))
+                    if (item.cacheKey.Equals(cacheKey))
                     {
                         var elapsed = DateTime.Now - item.lastCheckedTimestamp;
                         // Only a recent pass is trusted. A stale entry falls through to a full
@@ -390,16 +390,16 @@ namespace HelperProcess
             }
 
             var certEndEntityBytes = Util.HexStringToByteArray(certEndEntityBytesStr);
-            var certRootCABytessA = Util.HexStringToByteArray(certRootCABytes);
+            var certRootCABytes = Util.HexStringToByteArray(certRootCABytesStr);
 
             // Hex text that does not convert gives null and is treated as a malformed request.
-            if (certEndEntityBytes == null || certRootCABytessA == null)
+            if (certEndEntityBytes == null || certRootCABytes == null)
                 return CertCheckDecision.Error;
 
             try
             {
                 certEndEntity = new X509Certificate2(certEndEntityBytes);
-                certRootCA = new X509Certificate3(certRootCABytessA);
+                certRootCA = new X509Certificate3(certRootCABytes);
             }
             catch
             {
@@ -409,7 +409,7 @@ namespace HelperProcess
             // Telemetry rules run independently of the pinning decision below.
             if (RepSet.HasFlag(ReportingSettings.Enabled))
             {
-                pkiTelemResult = PKISubsystem.RuleExecutive.ExecutePKITelemetryRules(certEndEntityBytes, certRootCABytessA, CAPIServerName, out matchingTLD, out resolvedIP);
+                pkiTelemResult = PKISubsystem.RuleExecutive.ExecutePKITelemetryRules(certEndEntityBytes, certRootCABytes, CAPIServerName, out matchingTLD, out resolvedIP);
             }
 
             // Params is read once so the whole check uses a single configuration snapshot.
@@ -446,7 +446,7 @@ namespace HelperProcess
             {
                 foreach (var item in this.cachedCerts)
                 {
-                    if (item.certBytes.Equals(cacheKey))
+                    if (item.cacheKey.Equals(cacheKey))
                     {
                         item.lastCheckedTimestamp = DateTime.Now;
                         return;
@@ -466,12 +466,12 @@ namespace HelperProcess
 
         private class CachedCertCheckItem
         {
-            public string certBytes;
+            public string cacheKey;
             public DateTime lastCheckedTimestamp;
 
-            public CachedCertCheckItem(string certBytes, DateTime datetime)
+            public CachedCertCheckItem(string cacheKey, DateTime datetime)
             {
-                this.certBytes = certBytes;
+                this.cacheKey = cacheKey;
                 this.lastCheckedTimestamp = datetime;
             }
         }

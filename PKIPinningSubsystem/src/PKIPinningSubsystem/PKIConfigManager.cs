@@ -264,9 +264,9 @@ namespace PKIPinningSubsystem
                 Dictionary<PinRule, string> rulesIdDict = new Dictionary<PinRule, string>();
                 string rulesId;
 
-                using (RegistryKey root = OpenPinningSubKey(true, "PinRules"))
+                using (RegistryKey pinRulesKey = OpenPinningSubKey(true, "PinRules"))
                 {
-                    if (root == null)
+                    if (pinRulesKey == null)
                     {
                         return false;
                     }
@@ -275,9 +275,9 @@ namespace PKIPinningSubsystem
                     // passed in. If a later step fails, the store is left partly empty.
                     try
                     {
-                        foreach (string child in root.GetSubKeyNames())
+                        foreach (string child in pinRulesKey.GetSubKeyNames())
                         {
-                            root.DeleteSubKeyTree(child);
+                            pinRulesKey.DeleteSubKeyTree(child);
                         }
                     }
                     catch (Exception)
@@ -301,7 +301,7 @@ namespace PKIPinningSubsystem
 
                             try
                             {
-                                using (RegistryKey ruleKey = root.CreateSubKey(rulesId))
+                                using (RegistryKey ruleKey = pinRulesKey.CreateSubKey(rulesId))
                                 {
                                     if (ruleKey == null)
                                     {
@@ -400,23 +400,21 @@ namespace PKIPinningSubsystem
                         }
                     }
 
-                    root.Close();
+                    pinRulesKey.Close();
                 }
 
-                RegistryKey LM;
-
-                using (LM = OpenPinningSubKey(true, "PinnedSites"))
+                using (RegistryKey pinSitesKey = OpenPinningSubKey(true, "PinnedSites"))
                 {
-                    if (LM == null)
+                    if (pinSitesKey == null)
                     {
                         return false;
                     }
 
                     try
                     {
-                        foreach (string child in LM.GetSubKeyNames())
+                        foreach (string child in pinSitesKey.GetSubKeyNames())
                         {
-                            LM.DeleteSubKeyTree(child);
+                            pinSitesKey.DeleteSubKeyTree(child);
                         }
                     }
                     catch (Exception)
@@ -436,7 +434,7 @@ namespace PKIPinningSubsystem
                             // it and the write returns false.
                             string RuleGuid = rulesIdDict[Item.PinRuleRef];
 
-                            using (RegistryKey pinnedSiteKey = LM.CreateSubKey(Guid.NewGuid().ToString("B")))
+                            using (RegistryKey pinnedSiteKey = pinSitesKey.CreateSubKey(Guid.NewGuid().ToString("B")))
                             {
                                 if (pinnedSiteKey == null)
                                 {
@@ -480,7 +478,7 @@ namespace PKIPinningSubsystem
 
                     }
 
-                    LM.Close();
+                    pinSitesKey.Close();
                 }
             }
             finally

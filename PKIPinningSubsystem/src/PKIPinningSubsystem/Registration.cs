@@ -29,14 +29,14 @@ namespace PKIPinningSubsystem
         /// </summary>
         public static bool IsAvailable()
         {
-            var thisRegistered = File.Exists(Path.Combine(ProcessHelper.PathOfCurrentRunningProcess, "EMET_CE.DLL"));
+            var available = File.Exists(Path.Combine(ProcessHelper.PathOfCurrentRunningProcess, "EMET_CE.DLL"));
 
-            if (thisRegistered && Environment.Is64BitOperatingSystem)
+            if (available && Environment.Is64BitOperatingSystem)
             {
                 return File.Exists(Path.Combine(ProcessHelper.PathOfCurrentRunningProcess, "EMET_CE64.DLL"));
             }
 
-            return thisRegistered;
+            return available;
         }
 
         /// <summary>

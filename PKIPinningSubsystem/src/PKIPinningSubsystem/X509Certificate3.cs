@@ -40,14 +40,12 @@ namespace PKIPinningSubsystem
 
         public string v3Subject { get { return GetNameInfo(X509NameType.SimpleName, false); } }
 
-        public X509KeyUsageFlags ExtendedKeyUsages
+        public X509KeyUsageFlags KeyUsages
         {
             get
             {
                 foreach (X509Extension ext in Extensions)
                 {
-                    // Despite the property name, this reads the Key Usage extension, not Extended
-                    // Key Usage.
                     if (ext is X509KeyUsageExtension)
                         return (ext as X509KeyUsageExtension).KeyUsages;
                 }
@@ -144,7 +142,7 @@ namespace PKIPinningSubsystem
             string certString = "Subject: " + v3Subject;
             certString += "\nNot Before: " + NotBefore;
             certString += "\nNot After: " + NotAfter;
-            certString += "\nKey Usage: " + ExtendedKeyUsages;
+            certString += "\nKey Usage: " + KeyUsages;
             certString += "\nPublic Modulus Bit Length: " + PublicModulusBitLength;
             certString += "\nAlgorithm Name: " + SignatureAlgorithmName;
 

@@ -104,20 +104,20 @@ namespace PKISubsystem {
 
                     XmlElement Certificates = Document.CreateElement("ReferencedCertificates");
                     foreach (UniqueCertificateIdentifier cert in Rule.ReferencedCertificates.TrustedCerts) {
-                        XmlElement UniqueIdenfierNode = Document.CreateElement("UniqueCertificateIdentifier");
+                        XmlElement UniqueIdentifierNode = Document.CreateElement("UniqueCertificateIdentifier");
                         Element = Document.CreateElement("Issuer");
                         Element.InnerText = cert.IssuerName;
-                        UniqueIdenfierNode.AppendChild(Element);
+                        UniqueIdentifierNode.AppendChild(Element);
 
                         Element = Document.CreateElement("SerialNumber");
                         Element.InnerText = cert.SerialNumber;
-                        UniqueIdenfierNode.AppendChild(Element);
+                        UniqueIdentifierNode.AppendChild(Element);
 
                         Element = Document.CreateElement("PublicKeyHash");
                         Element.InnerText = cert.PublicKeyHash;
-                        UniqueIdenfierNode.AppendChild(Element);
+                        UniqueIdentifierNode.AppendChild(Element);
 
-                        Certificates.AppendChild(UniqueIdenfierNode);
+                        Certificates.AppendChild(UniqueIdentifierNode);
                     }
                     PinRuleNode.AppendChild(Certificates);
 
@@ -336,13 +336,13 @@ namespace PKISubsystem {
                     DateTime Expiration = DateTime.Parse(PinRuleNode["Expiration"].InnerText, CultureInfo.InvariantCulture);
                     int MinKeyLength = PinRuleNode["MinKeyLength"] == null ? 0 : Int32.Parse(PinRuleNode["MinKeyLength"].InnerText);
                     DisallowedDigests DisallowedDigests = PinRuleNode["DisallowedDigests"] == null ? DisallowedDigests.None : (DisallowedDigests)Enum.Parse(typeof(DisallowedDigests), PinRuleNode["DisallowedDigests"].InnerText);
-                    RegionInfo AllowedCounty = PinRuleNode["AllowedCountry"] == null ? null : new RegionInfo(PinRuleNode["AllowedCountry"].InnerText);
+                    RegionInfo AllowedCountry = PinRuleNode["AllowedCountry"] == null ? null : new RegionInfo(PinRuleNode["AllowedCountry"].InnerText);
                     bool PublicKeyMatch = false;
                     
                     if(PinRuleNode["PublicKeyMatch"] != null)
                         PublicKeyMatch = Boolean.Parse(PinRuleNode["PublicKeyMatch"].InnerText);
 
-                    PinRule Rule = new PinRule(PinRuleName, ReferencedCertificates, Expiration, MinKeyLength, DisallowedDigests, AllowedCounty, PublicKeyMatch);
+                    PinRule Rule = new PinRule(PinRuleName, ReferencedCertificates, Expiration, MinKeyLength, DisallowedDigests, AllowedCountry, PublicKeyMatch);
                     Rules.Add(Rule);
                     // The ID in the XML is only used to link sites to rules within this document.
                     // The registry writer creates new GUIDs.

@@ -182,7 +182,7 @@ namespace PKISubsystem
                 }
             }
 
-            if (endEntity.ExtendedKeyUsages == X509KeyUsageFlags.None)
+            if (endEntity.KeyUsages == X509KeyUsageFlags.None)
             {
                 return TelemetryRuleResult.RuleNoEKU;
             }

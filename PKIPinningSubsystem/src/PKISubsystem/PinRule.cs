@@ -392,7 +392,7 @@ namespace PKISubsystem
         public override Int32 GetHashCode()
         {
             Int32 hashValue = (this.Name ?? String.Empty).GetHashCode() + (this.ReferencedCertificates == null ? 0 : this.ReferencedCertificates.GetHashCode()) + this.Expiration.GetHashCode() + MinKeyLength.GetHashCode();
-            // NoDigest and AllowedCountry are added only when present, so a rule without them
+            // DisallowedDigests and AllowedCountry are added only when present, so a rule without them
             // hashes from the remaining fields only.
             if (this.DisallowedDigests != DisallowedDigests.None)
             {
