@@ -10,7 +10,7 @@ namespace HelperLib
 	/// </summary>
 	public class Dispatcher : IDispatcherActions, IUIActions
 	{
-		private const int WM_APP_WAKEUP = 0x8001;
+		public const int WM_APP_WAKEUP = 0x8001;
 
 		private readonly List<object> Subsystems = new List<object>();
 		private readonly Config MachineConfig;

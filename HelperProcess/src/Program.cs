@@ -17,13 +17,12 @@ namespace HelperProcess
 
             TrayIconForm form;
             Dispatcher dispatcher = CreateAgent(config, out form);
-            TrayIconForm trayForm = form;
 
             // Ctrl+C closes the form; the subsystems are let go once its message loop ends.
             Console.CancelKeyPress += (sender, e) =>
             {
                 e.Cancel = true;
-                trayForm.BeginInvoke(new Action(() => trayForm.uiOnClosing(new FormClosingEventArgs(CloseReason.UserClosing, false))));
+                form.BeginInvoke(new Action(() => form.uiOnClosing(new FormClosingEventArgs(CloseReason.UserClosing, false))));
             };
 
             Application.Run(form);

@@ -94,7 +94,7 @@ namespace HelperProcess
         public void uiOnAppMsg(int Msg)
         {
             // Only this application message drains the queue; others are ignored.
-            if (Msg == 0x8001)
+            if (Msg == Dispatcher.WM_APP_WAKEUP)
                 uiDisplayTrayIconMessage();
         }
 

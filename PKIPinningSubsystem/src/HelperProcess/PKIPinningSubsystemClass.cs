@@ -270,16 +270,15 @@ namespace HelperProcess
             if (pkiTelemResult != TelemetryRuleResult.None &&
                 !policyErrorVal.Equals("CERT_E_UNTRUSTEDROOT", StringComparison.OrdinalIgnoreCase))
             {
-                SendPKITelemetryData(xnChain, xnStatus, xnParams, (int)pkiTelemResult, matchingTLD, resolvedIP, rootCert.Thumbprint.ToString());
+                SendPKITelemetryData(xnChain, xnStatus, xnParams, (int)pkiTelemResult, matchingTLD, resolvedIP, rootCert.Thumbprint);
             }
         }
 
         private void SendPKITelemetryData(XmlNode xnCertificateChain, XmlNode xnStatus, XmlNode xnParams, int pkiTelemResult, string matchingTLD, string resolvedIP, string rootCAThumbPrint)
         {
-            // Telemetry is sent only when the Enabled reporting flag is set.
-            if (!RepSet.HasFlag(ReportingSettings.Enabled)) return;
+            // Telemetry is sent only when the Telemetry reporting flag is set.
+            if (!RepSet.HasFlag(ReportingSettings.Telemetry)) return;
 
-            string dummywerds = ""; // Because MDR wants a string arg even if it won't get set
             string tempCertChainFilePath = String.Empty; // This is where we want to report the certificates involved in PKI issue
 
             try
@@ -295,7 +294,7 @@ namespace HelperProcess
                 string EMETBuild = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 string usCulture = System.Threading.Thread.CurrentThread.CurrentCulture.Name;
 
-                using (var rw = new WerReport(ReportOptions, "", System.IO.Path.GetFileName(AppName), AppName, dummywerds))
+                using (var rw = new WerReport(ReportOptions, "", System.IO.Path.GetFileName(AppName), AppName, ""))
                 {
                     rw.SetParam(0, "ApplicationName", System.IO.Path.GetFileName(AppName));
                     rw.SetParam(1, "ApplicationVersion", AppVersion);
@@ -407,7 +406,7 @@ namespace HelperProcess
             }
 
             // Telemetry rules run independently of the pinning decision below.
-            if (RepSet.HasFlag(ReportingSettings.Enabled))
+            if (RepSet.HasFlag(ReportingSettings.Telemetry))
             {
                 pkiTelemResult = PKISubsystem.RuleExecutive.ExecutePKITelemetryRules(certEndEntityBytes, certRootCABytes, CAPIServerName, out matchingTLD, out resolvedIP);
             }

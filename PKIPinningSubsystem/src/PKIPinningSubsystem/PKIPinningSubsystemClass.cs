@@ -552,7 +552,7 @@ namespace PKIPinningSubsystem
                             certRootCA_Subject, certRootCA_Issuer, certRootCA_Serial, certRootCA_Thumbprint, certRootCA_SignatureAlgorithm, certRootCA_NotAfter, certRootCA_NotBefore,
                             certRootCA_PublicKeyBase64));
 
-                        ITrayIconActions TrayIconActions = (ITrayIconActions)DispatcherActions.GetSubsystemActions<ITrayIconActions>(request.SenderProcessId, request.SenderSessionId);
+                        ITrayIconActions TrayIconActions = DispatcherActions.GetSubsystemActions<ITrayIconActions>(request.SenderProcessId, request.SenderSessionId);
                         if (TrayIconActions != null)
                         {
                             string trayMessage = string.Empty;
@@ -585,7 +585,7 @@ namespace PKIPinningSubsystem
                 if ((certCheckItem.PkiTelemResult != TelemetryRuleResult.None) &&
                     (!szPolicyError.Equals("CERT_E_UNTRUSTEDROOT", StringComparison.OrdinalIgnoreCase)))
                 {
-                    ITelemetryActions telemetryActions = (ITelemetryActions)DispatcherActions.GetSubsystemActions<ITelemetryActions>(request.SenderProcessId, request.SenderSessionId);
+                    ITelemetryActions telemetryActions = DispatcherActions.GetSubsystemActions<ITelemetryActions>(request.SenderProcessId, request.SenderSessionId);
                     if (telemetryActions != null)
                     {
                         var xmlDoc = new XmlDocument();

@@ -19,8 +19,7 @@ namespace PKISubsystem
 
         private X509Certificate2 ConvertByteArrayToX509Certificate2(byte[] arr)
         {
-            X509Certificate2 cert = new X509Certificate2(arr);
-            return cert;
+            return new X509Certificate2(arr);
         }
 
         /// <summary>
