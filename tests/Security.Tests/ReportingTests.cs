@@ -12,7 +12,7 @@ namespace Security.Tests
 {
     public class ReportingTests
     {
-        private const int Service = 0;
+        private const int Service = (int)EventLogClientSender.Service;
 
         [Fact]
         public void EventRequestWritesAnEntryOfItsLevel()
